@@ -500,10 +500,10 @@ namespace Intel.DAL.MasterFrame
                     startNode = _leaseList.First;
                 }
 
-                // The loop stops on the node before finishNode. Because of that, finishNode itself
-                // and its direct predecessor are not inspected in this pass.
+                // The loop stops at finishNode, which the fast pass inspects next, so every node
+                // before it is inspected in this pass.
                 for (LinkedListNode<RemoteObjectRef> current = startNode;
-                    null != current && null != finishNode && current != finishNode.Previous;
+                    null != current && null != finishNode && current != finishNode;
                     current = newStart)
                 {
                     // Have to safe next node in case if current will be removed.
