@@ -75,7 +75,7 @@ namespace Intel.DAL.MasterFrame.Tests
                 ShortLeaseObject[] proxies = _CreateProxies(server);
                 Assert.True(RemoteObjectsMonitor.ObjectCount >= 3);
 
-                // Other proxies that making the domain unmarshaled leave the list within a period.
+                // Proxies unmarshaled while the domain was made leave the list within a period.
                 string leaseUri = RemotingServices.GetObjectUri((MarshalByRefObject)RemotingServices.GetLifetimeService(proxies[2]));
                 Assert.True(_WaitFor(() => RemoteObjectsMonitor.ObjectCount == 3
                     && RemoteObjectsMonitor.DumpAllRemoteObject().Contains("ILeaseURI," + leaseUri), LeaseTime), "sponsored");

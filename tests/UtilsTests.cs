@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Intel.DAL.MasterFrame.Utils;
 using Xunit;
 
