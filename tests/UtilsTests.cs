@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Intel.DAL.MasterFrame.Utils;
 using Xunit;
 
@@ -41,6 +43,14 @@ namespace Intel.DAL.MasterFrame.Tests
                 Assert.True(sharedInfo.Remove());
                 Assert.False(File.Exists(Path.Combine(TempSharedInfo.Folder, "sharedinfo.txt")));
                 Assert.False(File.Exists(Path.Combine(TempSharedInfo.Folder, "daltempinfo.txt")));
+
+                // A process that died holding the property lock: the next reader reports it and
+                // must not keep the lock, or every other writer waits for ever.
+                Thread dead = new Thread(() => new Mutex(false, "MasterFrameSharedPropertyLock").WaitOne());
+                dead.Start();
+                dead.Join();
+                Assert.Throws<RegistrationException>(() => sharedInfo.MasterFrameExecutable);
+                Assert.True(Task.Run(() => sharedInfo.Clean()).Wait(5000));
             }
         }
 
@@ -122,6 +132,13 @@ namespace Intel.DAL.MasterFrame.Tests
                 Assert.False(waiter.WaitOne(300));
                 waiter.Set();
                 Assert.True(waiter.WaitOne(0));
+                waiter.Reset();
+
+                // Set on the instance that another thread is waiting on raises the signal.
+                Task<bool> wait = Task.Run(() => waiter.WaitOne(3000));
+                Thread.Sleep(300);
+                waiter.Set();
+                Assert.True(wait.Result);
                 waiter.Reset();
 
                 owner.Set();

@@ -146,22 +146,22 @@ namespace Intel.DAL.MasterFrame.Utils
             bool bSignalReceived = false;
 
 
-            lock (_syncLock)
+            // Polls every 200 ms, holding _syncLock only for each check, so Set, Reset and Close
+            // on this instance can run while it waits. A timeout of 0 still checks once. Any
+            // negative value other than -1 returns false without checking.
+            while ((millisecondsTimeout == -1) || (nTotalElapsedTime <= millisecondsTimeout))
             {
-                // Polls every 200 ms while holding _syncLock, so Set, Reset and Close on this
-                // instance wait until this returns. A timeout of 0 still checks once. Any negative
-                // value other than -1 returns false without checking.
-                while ((millisecondsTimeout == -1) || (nTotalElapsedTime <= millisecondsTimeout))
+                lock (_syncLock)
                 {
                     if (SignalFileExists())
                     {
                         bSignalReceived = true;
                         break;
                     }
-
-                    Thread.Sleep(200);
-                    nTotalElapsedTime = (int)(DateTime.Now - dtStart).TotalMilliseconds;
                 }
+
+                Thread.Sleep(200);
+                nTotalElapsedTime = (int)(DateTime.Now - dtStart).TotalMilliseconds;
             }
 
             _logger.DebugFormat("WaitOne() out, signal received: {0}", bSignalReceived);

@@ -21,7 +21,7 @@ namespace Intel.DAL.MasterFrame.Utils
 		#region Protected virtual members
 		protected virtual string MasterFrameSharedInfoLockName
 		{
-			get { return " MasterFrameSharedInfoLock"; }
+			get { return "MasterFrameSharedInfoLock"; }
 		}
 
 		protected virtual string MasterFrameTempInfoLockName
@@ -74,7 +74,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			try
 			{
 				if (_mutex == null)
-					_mutex = new Mutex(false, "MasterFrameSharedInfoLock");
+					_mutex = new Mutex(false, MasterFrameSharedInfoLockName);
 				returnValue = _mutex.WaitOne();
 				// WaitOne without a timeout returns true only after the mutex is owned. Each
 				// successful wait must be matched by one Unlock, because the mutex counts
@@ -83,6 +83,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_mutex.ReleaseMutex();
 				throw new ApplicationException("Trying to get a lock on this SharedInfo object", exc);
 			}
 			
@@ -95,7 +96,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			try
 			{
 				if (_mutex == null)
-					_mutex = new Mutex(false, "MasterFrameSharedInfoLock");
+					_mutex = new Mutex(false, MasterFrameSharedInfoLockName);
 				
 				returnValue = _mutex.WaitOne(millisecondsTimeout);
 				// The counter grows only when the wait succeeded, so a timeout leaves IsLocked
@@ -105,6 +106,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_mutex.ReleaseMutex();
 				throw new ApplicationException("Trying to get a lock on this SharedInfo object", exc);
 			}
 
@@ -254,7 +256,7 @@ namespace Intel.DAL.MasterFrame.Utils
 		void _SharedPropertySet(string value, ESharedProperties property)
 		{
 			if (_sharedPropertyMutex == null)
-				_sharedPropertyMutex = new Mutex(false, "MasterFrameSharedPropertyLock");
+				_sharedPropertyMutex = new Mutex(false, MasterFrameSharedPropertyLockName);
 
 			try
 			{
@@ -262,6 +264,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_sharedPropertyMutex.ReleaseMutex();
 				throw new ApplicationException(string.Format("Trying to get a lock so as to write '{0}' at slot '{1}' to file '{2}'", 
 					value, property, _shareInfoPath), exc);
 			}
@@ -396,7 +399,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			string returnValue = null;
 
 			if (_sharedPropertyMutex == null)
-				_sharedPropertyMutex = new Mutex(false, "MasterFrameSharedPropertyLock");
+				_sharedPropertyMutex = new Mutex(false, MasterFrameSharedPropertyLockName);
 
 			try
 			{
@@ -407,6 +410,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_sharedPropertyMutex.ReleaseMutex();
 				throw new ApplicationException(
 					string.Format("Trying to get a lock so as to read from slot '{0}' in file '{1}'", property, 
 					_shareInfoPath), exc);
@@ -497,7 +501,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			string returnValue = null;
 
 			if (_tempInfoMutex == null)
-				_tempInfoMutex = new Mutex(false, "MasterFrameTempInfoLock");
+				_tempInfoMutex = new Mutex(false, MasterFrameTempInfoLockName);
 
 			try
 			{
@@ -505,6 +509,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_tempInfoMutex.ReleaseMutex();
 				throw new ApplicationException(
 					string.Format("Trying to get a lock so as to read slot '{0}' from file '{1}'", property, _tempInfoPath), exc);
 			}
@@ -532,7 +537,7 @@ namespace Intel.DAL.MasterFrame.Utils
 		{
 
 			if (_tempInfoMutex == null)
-				_tempInfoMutex = new Mutex(false, "MasterFrameTempInfoLock");
+				_tempInfoMutex = new Mutex(false, MasterFrameTempInfoLockName);
 
 			try
 			{
@@ -540,6 +545,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			}
 			catch (AbandonedMutexException exc)
 			{
+				_tempInfoMutex.ReleaseMutex();
 				throw new ApplicationException(string.Format("Trying to get a lock so as to write '{0}' to slot '{1}' in file '{2}'", 
 					value, property, _tempInfoPath), exc);
 			}
@@ -551,7 +557,7 @@ namespace Intel.DAL.MasterFrame.Utils
 					bool mustWriteFile = false;
 					List<string> lines = new List<string>(4);
 
-					if (!File.Exists(_shareInfoPath))
+					if (!File.Exists(_tempInfoPath))
 						_CreateNewTempInfoFile();
 
 					try
@@ -614,13 +620,18 @@ namespace Intel.DAL.MasterFrame.Utils
 							// Releases only one level of ownership and ignores failure. Nested
 							// Locks that were not Unlocked stay held by this thread. The other two
 							// mutexes are always released in finally blocks, so they are only
-							// dropped here.
+							// closed here.
 							_mutex.ReleaseMutex();
 						}
 						catch (Exception) { }
 
+						_mutex.Close();
 						_mutex = null;
 					}
+					if (null != _sharedPropertyMutex)
+						_sharedPropertyMutex.Close();
+					if (null != _tempInfoMutex)
+						_tempInfoMutex.Close();
 					_sharedPropertyMutex = null;
 					_tempInfoMutex = null;
 				}
