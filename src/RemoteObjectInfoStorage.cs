@@ -20,23 +20,23 @@ namespace Intel.DAL.MasterFrame
 
         private static Dictionary<string, Object> _map = new Dictionary<string, object>();
 
-        public static void AddRemoteObject(string id, RemoteObjectRef or)
+        public static void AddRemoteObject(string id, RemoteObjectRef ror)
         {
             lock (_syncObject)
             {
                 // Indexer assignment, so a repeated id replaces the earlier entry instead of
                 // throwing.
-                _map[id] = or;
+                _map[id] = ror;
             }
         }
 
-        public static void RemoveRemoteObject(RemoteObjectRef or)
+        public static void RemoveRemoteObject(RemoteObjectRef ror)
         {
-            if (or != null)
+            if (ror != null)
             {
                 lock (_syncObject)
                 {
-                    _map.Remove(or.RemoteObjectUniqueId);
+                    _map.Remove(ror.RemoteObjectUniqueId);
                 }
             }
         }

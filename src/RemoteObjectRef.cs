@@ -33,8 +33,8 @@ namespace Intel.DAL.MasterFrame
 
         public string RemoteObjectUniqueId { get; set; }
 
-       public RemoteObjectRef(object remoteObject, System.Runtime.Remoting.ObjRef or)
-       {
+        public RemoteObjectRef(object remoteObject, System.Runtime.Remoting.ObjRef or)
+        {
             _remoteObject = new WeakReference(remoteObject);
             // Thread-safe sequence number that appears only in ToString.
             _id = Interlocked.Add(ref _autonumber, 1);
@@ -66,7 +66,7 @@ namespace Intel.DAL.MasterFrame
             {
                 // Without a URI, the hash code is the id, so objects with the same hash collide
                 // and replace each other in storage.
-                return trimmedUri = remoteObject.GetHashCode().ToString();
+                return remoteObject.GetHashCode().ToString();
             }
         }
 

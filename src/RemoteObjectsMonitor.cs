@@ -141,7 +141,7 @@ namespace Intel.DAL.MasterFrame
                     }
                     else //!< Else This object has an infinite lease time. No need to monitor it. It will simply stay in memory forever.
                     {
-                        moreInfoResult = string.Format("has infinite lease time, no need to monitor.");
+                        moreInfoResult = "has infinite lease time, no need to monitor.";
                     }
                 }
                 catch (Exception ex)
@@ -351,8 +351,7 @@ namespace Intel.DAL.MasterFrame
 
         public static void CalculateAndSetMonitorPeriod()
         {
-            // The comment says a quarter minute, but the constant is 29 s.
-            long maxMonitorPeriodTicks = TimeSpan.FromSeconds(_monitorReasonablePeriodSec).Ticks; //!< Quarter of a minute is a reasonable period to wait for the leftover objects that weren't registered for sponsorship
+            long maxMonitorPeriodTicks = TimeSpan.FromSeconds(_monitorReasonablePeriodSec).Ticks; //!< Just under half a minute is a reasonable period to wait for the leftover objects that weren't registered for sponsorship
             long tempMonitorPeriodTicks = maxMonitorPeriodTicks; //!< Initialize as default, in case REGKEY_REMOTE_OBJECTS_LEASETIME is not present.
             // A zero lease time keeps the 29 s default. Example: a 60 s lease gives min(12 s, 29
             // s) = 12 s.
@@ -470,7 +469,7 @@ namespace Intel.DAL.MasterFrame
             }
 
             Logger.InfoFormat("ExhaustedLogging: _FastMonitorLoop finish. Number in list {0},_newUnregisteredObjects {1}",
-                _leaseList.Count, _newUnregisteredObjects); ;
+                _leaseList.Count, _newUnregisteredObjects);
 
             return newStart;
         }
@@ -535,7 +534,7 @@ namespace Intel.DAL.MasterFrame
             slowMonitorLoopWasRun = DateTime.Now;
 
             Logger.InfoFormat("ExhaustedLogging: _SlowMonitorLoop finish. Number in list {0},_newUnregisteredObjects {1}",
-                _leaseList.Count, _newUnregisteredObjects); ;
+                _leaseList.Count, _newUnregisteredObjects);
         }
         #endregion
 
@@ -599,7 +598,7 @@ namespace Intel.DAL.MasterFrame
         {
             // Zero or a negative value turns postponement off, so every new proxy is registered
             // for sponsorship at once.
-            _postponeRemotingSponsorRegistration = (postponeRemotingSponsorRegistrationBy > 0) ? true : false;
+            _postponeRemotingSponsorRegistration = postponeRemotingSponsorRegistrationBy > 0;
 
             _maxUnregisteredObjectsPermitted = postponeRemotingSponsorRegistrationBy;
 
