@@ -21,7 +21,6 @@ namespace Intel.DAL.MasterFrame.Utils
         {
             _logger.DebugFormat("DALNamedSignal(bOwner={0}, strSignalName='{1}') in", bOwner, strSignalName);
 
-            bCreatedNew = false;
             Initialize(out bCreatedNew);
 
             _logger.DebugFormat("DALNamedSignal() out, signal = '{0}', bCreatedNew = {1}", this.SignalName, bCreatedNew); 
@@ -50,7 +49,7 @@ namespace Intel.DAL.MasterFrame.Utils
 
         // Creates the signal file in a thread-safe way
         // (attempting to handle the case in which several instances of this class are trying to create the
-        // same signal file - whicn happens in cluster scenario)
+        // same signal file - which happens in cluster scenario)
         private bool CreateSignalFileChecked()
         {
             _logger.DebugFormat("CreateSignalFileChecked() in (signal: {0})", this.SignalName);

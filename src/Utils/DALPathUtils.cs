@@ -28,7 +28,6 @@ namespace Intel.DAL.MasterFrame.Utils
 
         private static string _AppendMasterFramePath(string originalPath)
         {
-            string intelDalFilePath = string.Empty;
             return Path.Combine(Path.Combine(Path.Combine(originalPath, "Intel"), "DAL"), "MasterFrame");
         }
 
@@ -44,21 +43,20 @@ namespace Intel.DAL.MasterFrame.Utils
             // there yet, so the lookup does not fail on a fresh profile.
             int csidlPublicDocuments = (CSIDL_COMMON_DOCUMENTS | CSIDL_FLAG_CREATE);
 
-            const uint SHGFP_TYPE_CURRENT = 0;
             int retVal = SHGetFolderPath(IntPtr.Zero, csidlPublicDocuments, IntPtr.Zero, SHGFP_TYPE_CURRENT, sb);
-            string sharedInfoPath = sb.ToString();
+            string publicFolderPath = sb.ToString();
             // Only a zero result means the buffer holds a path. On any other result the buffer
             // text is returned as it is, and it may be empty.
             if (0 == retVal)
             {
                 // Get the path as if it were relative to the "My Documents" User directory (that is, up one level).
-                sharedInfoPath = Path.Combine(sharedInfoPath, @"..");
+                publicFolderPath = Path.Combine(publicFolderPath, @"..");
                 // Resolves the ".." segment, so the result is the parent of Public Documents and
                 // not a path that still contains "..".
-                sharedInfoPath = Path.GetFullPath(sharedInfoPath); // Make the path fully qualified and normalized.
+                publicFolderPath = Path.GetFullPath(publicFolderPath); // Make the path fully qualified and normalized.
             }
 
-            return sharedInfoPath;
+            return publicFolderPath;
         }
 
         private static string _GetPublicFolderPathRoot()
@@ -112,8 +110,7 @@ namespace Intel.DAL.MasterFrame.Utils
 
         public static string GetPublicFolderPath()
         {
-            string publicFolderPath = string.Empty;
-            publicFolderPath = _GetPublicFolderPathRoot();
+            string publicFolderPath = _GetPublicFolderPathRoot();
             publicFolderPath = _AppendMasterFramePath(publicFolderPath);
             if (!Directory.Exists(publicFolderPath))
             {
@@ -124,8 +121,7 @@ namespace Intel.DAL.MasterFrame.Utils
 
         public static string GetSharedInfoFolderPath()
         {
-            string sharedInfoPath = string.Empty;
-            sharedInfoPath = _GetSharedInfoFolderPathRoot();
+            string sharedInfoPath = _GetSharedInfoFolderPathRoot();
             sharedInfoPath = _AppendMasterFramePath(sharedInfoPath);
             if (!Directory.Exists(sharedInfoPath))
             {

@@ -77,8 +77,6 @@ namespace Intel.DAL.MasterFrame.Utils
                 VerifyInitSucceeded();
                 // Pull this information dynamically from shared memory. Note that it's important to close the shared memory afterwards so you don't lock out other users of it.
                 string masterframeRegisteredLocation = null;
-                // The shared memory is disposed right after the read, because keeping it open
-                // would lock out other users of it.
                 using (SharedInfo sharedInfo = new SharedInfo(false))
                 {
                     masterframeRegisteredLocation = sharedInfo.MasterFrameExecutable;

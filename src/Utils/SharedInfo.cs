@@ -274,7 +274,7 @@ namespace Intel.DAL.MasterFrame.Utils
 				List<string> lines = new List<string>(4);
 
 				if (!File.Exists(_shareInfoPath))
-					_CreateNewSharedinfoFile();
+					_CreateNewSharedInfoFile();
 
 				try
 				{
@@ -296,7 +296,7 @@ namespace Intel.DAL.MasterFrame.Utils
 					// On any read or parse failure, the shared file is recreated empty, which
 					// drops every stored slot. The property is then set again from scratch, and
 					// the file is always rewritten.
-					_CreateNewSharedinfoFile();
+					_CreateNewSharedInfoFile();
 					mustWriteFile = true;
 					_ReadPropertiesFromSharedInfoFile(lines);
 
@@ -316,7 +316,7 @@ namespace Intel.DAL.MasterFrame.Utils
 				}
 				catch
 				{
-					_CreateNewSharedinfoFile();
+					_CreateNewSharedInfoFile();
 					_WriteToSharedInfoFile(lines);
 				}
 			}
@@ -382,7 +382,7 @@ namespace Intel.DAL.MasterFrame.Utils
 			return mustWriteFile;
 		}
 
-		private void _CreateNewSharedinfoFile()
+		private void _CreateNewSharedInfoFile()
 		{
 			string theDirName = Path.GetDirectoryName(_shareInfoPath);
 			if(!Directory.Exists(theDirName))
